@@ -124,19 +124,19 @@ namespace Brimerel.Prometheus.FileIO
         {
             this.m_userInstrumentName = null;
             string retval = Scan( values, false );
-            if (retval == null && m_softwareRevision == null)
+            if (retval == null && !m_softwareRevision.Assigned)
             {
                 retval = "No \"SoftwareRevision\" was found in the instrument data initialization packet.";
             }
-            if (retval == null && m_hardwareRevision == null)
+            if (retval == null && !m_hardwareRevision.Assigned)
             {
                 retval = "No \"HardwareRevision\" was found in the instrument data initialization packet.";
             }
-            if (retval == null && m_serialNumber == null)
+            if (retval == null && !m_serialNumber.Assigned)
             {
                 retval = "No \"SerialNumber\" was found in the instrument data initialization packet.";
             }
-            if (retval == null && m_instrumentName == null)
+            if (retval == null && !m_instrumentName.Assigned)
             {
                 retval = "No \"InstrumentName\" was found in the instrument data initialization packet.";
             }

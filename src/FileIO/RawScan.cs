@@ -361,8 +361,8 @@ namespace Brimerel.Prometheus.FileIO
         /// </summary>
         internal enum KeepDebugKind
         {
-            All = 0,
-            None = 1
+            KeepDebugAll = 0,
+            KeepDebugNone = 1
         };
 
         private KeepDebugKind m_keepDebug;
@@ -374,7 +374,7 @@ namespace Brimerel.Prometheus.FileIO
 
         public ScanHelper()
         {
-            m_keepDebug = KeepDebugKind.None;
+            m_keepDebug = KeepDebugKind.KeepDebugNone;
             m_storeScanInRawFile = true;
             m_scanId = -1;
             m_microscans = 0;

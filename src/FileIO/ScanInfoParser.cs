@@ -2,11 +2,10 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Collections.Generic;
+using Brimerel.Prometheus.Cmd;
 using Brimerel.Prometheus.Data;
 using Brimerel.Prometheus.Data.SharedMemory;
 using Brimerel.Prometheus.IoWrapper;
-using Brimerel.Prometheus.Licensing;
-using Brimerel.Prometheus.Persistence;
 using Brimerel.Prometheus.Type;
 
 namespace Brimerel.Prometheus.FileIO

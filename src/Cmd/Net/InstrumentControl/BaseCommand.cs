@@ -1,7 +1,6 @@
 using System;
 
 using Brimerel.Prometheus.IO;
-using Brimerel.Prometheus.Util;
 
 namespace Brimerel.Prometheus.Cmd.Net.InstrumentControl
 {

@@ -474,8 +474,8 @@ namespace Brimerel.Prometheus.Data
                     m_properties.Remove("MassRange");
                     m_properties.Remove("TrappingPressureControl");
                     m_properties.Remove("Letterbox");
-                    m_properties["Isolation"] = null;
-                    m_properties["SRIG"] = null;
+                    m_properties["Isolation"] = new Dictionary<string, string>();
+                    m_properties["SRIG"] = new Dictionary<string, string>();
                 }
                 else if (value == InstrumentType.ExactiveNative)
                 {
@@ -491,7 +491,7 @@ namespace Brimerel.Prometheus.Data
                     m_properties.Remove("MassRange");
                     m_properties.Remove("TrappingPressureControl");
                     m_properties.Remove("Letterbox");
-                    m_properties["SRIG"] = null;
+                    m_properties["SRIG"] = new Dictionary<string, string>();
                 }
                 else if (value == InstrumentType.QExactivePlus)
                 {
@@ -501,7 +501,7 @@ namespace Brimerel.Prometheus.Data
                     Dictionary<string, string> dict = new Dictionary<string, string>();
                     dict["type"] = "SegmentedQuad";
                     m_properties["Isolation"] = dict;
-                    m_properties["SRIG"] = null;
+                    m_properties["SRIG"] = new Dictionary<string, string>();
                 }
                 else if (value == InstrumentType.QExactiveHf)
                 {
@@ -511,7 +511,7 @@ namespace Brimerel.Prometheus.Data
                     Dictionary<string, string> dict = new Dictionary<string, string>();
                     dict["type"] = "SegmentedQuad";
                     m_properties["Isolation"] = dict;
-                    m_properties["SRIG"] = null;
+                    m_properties["SRIG"] = new Dictionary<string, string>();
                 }
                 else if (value == InstrumentType.QExactiveHfx)
                 {
@@ -520,8 +520,8 @@ namespace Brimerel.Prometheus.Data
                     Dictionary<string, string> dict = new Dictionary<string, string>();
                     dict["type"] = "SegmentedQuad";
                     m_properties["Isolation"] = dict;
-                    m_properties["SRIG"] = null;
-                    m_properties["Letterbox"] = null;
+                    m_properties["SRIG"] = new Dictionary<string, string>();
+                    m_properties["Letterbox"] = new Dictionary<string, string>();
                 }
                 else if (value == InstrumentType.QExactiveFocus)
                 {
@@ -529,7 +529,7 @@ namespace Brimerel.Prometheus.Data
                     m_properties.Remove("Letterbox");
                     Dictionary<string, string> dict = new Dictionary<string, string>();
                     m_properties["Isolation"] = dict;
-                    m_properties["SRIG"] = null;
+                    m_properties["SRIG"] = new Dictionary<string, string>();
                     dict = new Dictionary<string, string>();
                     dict["type"] = "ceres";
                     m_properties["MassRange"] = dict;
@@ -542,8 +542,8 @@ namespace Brimerel.Prometheus.Data
                     Dictionary<string, string> dict = new Dictionary<string, string>();
                     dict["type"] = "SegmentedQuad";
                     m_properties["Isolation"] = dict;
-                    m_properties["SRIG"] = null;
-                    m_properties["HCD"] = null;
+                    m_properties["SRIG"] = new Dictionary<string, string>();
+                    m_properties["HCD"] = new Dictionary<string, string>();
                     dict = new Dictionary<string, string>();
                     dict["type"] = "HighRise";
                     m_properties["SourceBoard"] = dict;
@@ -556,7 +556,7 @@ namespace Brimerel.Prometheus.Data
                     Dictionary<string, string> dict = new Dictionary<string, string>();
                     dict["type"] = "SegmentedQuad";
                     m_properties["Isolation"] = dict;
-                    m_properties["SRIG"] = null;
+                    m_properties["SRIG"] = new Dictionary<string, string>();
                     m_properties.Remove("HCD");
                     dict = new Dictionary<string, string>();
                     dict["type"] = "HighRise";
@@ -569,7 +569,7 @@ namespace Brimerel.Prometheus.Data
                     Dictionary<string, string> dict = new Dictionary<string, string>();
                     dict["type"] = "SegmentedQuad";
                     m_properties["Isolation"] = dict;
-                    m_properties["SRIG"] = null;
+                    m_properties["SRIG"] = new Dictionary<string, string>();
                     dict = new Dictionary<string, string>();
                     dict["type"] = "UHMR";
                     m_properties["MassRange"] = dict;

@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Brimerel.Prometheus.Tests
 {
+    [Collection("Registry")]
     public class InstrumentTests
     {
         /// <summary>The method validation of a program of the suite, with the instrument and licences it knows.</summary>

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Brimerel.Prometheus.Tests
 {
+    [Collection("Registry")]
     public class SystemTests
     {
         [Fact]
@@ -54,6 +55,7 @@ namespace Brimerel.Prometheus.Tests
             Assert.False(PrivilegeCheck.HasPrivilege("SeNoSuchPrivilege", out enabled));
             Assert.False(PrivilegeCheck.SetPrivilege("SeNoSuchPrivilege", true));
             Assert.False(PrivilegeCheck.IsVista);
+            Assert.Equal(Environment.UserName != "root", PrivilegeCheck.IsTokenLimited);
         }
 
         [Fact]

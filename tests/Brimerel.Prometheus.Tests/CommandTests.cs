@@ -21,13 +21,6 @@ namespace Brimerel.Prometheus.Tests
             public override void WriteLine(string message) { Lines.Add(message); }
         }
 
-        private static Connection UdpConnection(TestNode node, CommandQueue replies)
-        {
-            Connection connection = new Connection(node, replies, new TestInterpreter(), new IPEndPoint(IPAddress.Loopback, 0),
-                new IPEndPoint(IPAddress.Loopback, 9), true, "Udp");
-            return connection;
-        }
-
         [Fact]
         public void CommandsGetRisingIdsAndTheTime()
         {
@@ -96,7 +89,8 @@ namespace Brimerel.Prometheus.Tests
         {
             TestNode node = new TestNode();
             CommandQueue replies = new CommandQueue(null);
-            Connection connection = UdpConnection(node, replies);
+            Connection connection = new Connection(node, replies, new TestInterpreter(), new IPEndPoint(IPAddress.Loopback, 0),
+                new IPEndPoint(IPAddress.Loopback, 9), true, "Udp");
             List<string> fired = new List<string>();
             CreateConnectionEventHandler create = (s, e) => fired.Add(e.Command.DebugDescription);
             DestroyConnectionEventHandler destroy = (s, e) => fired.Add(e.Command.DebugDescription);

@@ -65,6 +65,7 @@ namespace Brimerel.Prometheus.Client
             if (!control.Enabled)
             {
                 this.Hide(e.AssociatedWindow);
+                e.Cancel = true;
                 return;
             }
 

@@ -21,7 +21,7 @@ namespace Brimerel.Prometheus.Data
             sb.Append(", \"");
             sb.Append(assembly.Location);
             sb.Append('"');
-            sb.Append("\", ");
+            sb.Append(", \"");
             try
             {
                 object[]    atts = assembly.GetCustomAttributes(

@@ -29,12 +29,6 @@ namespace Brimerel.Prometheus.Data
             m_newData = newData;
         }
 
-        /// <summary>Number of items in the queue</summary>
-        public int Count
-        {
-            get { lock (m_queue) { return m_queue.Count; } }
-        }
-
         /// <summary>Puts an item at the end of the queue and notifies the owner</summary>
         /// <param name="item">The item to enqueue</param>
         public void Enqueue(T item)

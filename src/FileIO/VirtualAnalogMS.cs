@@ -28,22 +28,6 @@ namespace Brimerel.Prometheus.FileIO
             m_adMask = adMask;
         }
 
-        /// <summary>
-        /// Gets the name of the raw file, or null when disposed.
-        /// </summary>
-        public string FileName
-        {
-            get { return m_fileName; }
-        }
-
-        /// <summary>
-        /// Gets the AD channel mask.
-        /// </summary>
-        public int AdMask
-        {
-            get { return m_adMask; }
-        }
-
         #region IDisposable Members
 
         /// <summary>

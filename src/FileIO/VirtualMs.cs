@@ -21,14 +21,6 @@ namespace Brimerel.Prometheus.FileIO
             m_rawFile = rawFile;
         }
 
-        /// <summary>
-        /// Gets the raw file, or null when disposed.
-        /// </summary>
-        public RawFile RawFile
-        {
-            get { return m_rawFile; }
-        }
-
         #region IDisposable Members
 
         /// <summary>

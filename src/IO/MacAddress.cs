@@ -39,7 +39,10 @@ namespace Brimerel.Prometheus.IO
             {
                 m_address = -1;
             }
-            m_address = macAddress.m_address;
+            else
+            {
+                m_address = macAddress.m_address;
+            }
         }
 
         /// <summary>

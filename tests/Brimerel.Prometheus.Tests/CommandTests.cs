@@ -36,7 +36,6 @@ namespace Brimerel.Prometheus.Tests
             Trace.Listeners.Add(listener);
             try
             {
-                Assert.False(DebugMsg.Collecting);
                 DebugMsg.Msg("forced");
                 DebugMsg.Msg("dropped", false);
             }

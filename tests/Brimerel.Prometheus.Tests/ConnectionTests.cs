@@ -65,7 +65,9 @@ namespace Brimerel.Prometheus.Tests
             Command reply;
             Assert.True(replies.TryDequeue(out reply));
             Assert.Same(accepted, Assert.IsType<LostConnection>(reply).Connection);
-            Assert.Equal(2, replies.Count);
+            Assert.True(replies.TryDequeue(out reply) && replies.TryDequeue(out reply));
+            Assert.Same(server, Assert.IsType<LostConnection>(reply).Connection);
+            Assert.False(replies.TryDequeue(out reply));
             Assert.True(client.Disposed);
         }
 

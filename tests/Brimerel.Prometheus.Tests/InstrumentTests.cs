@@ -194,7 +194,7 @@ namespace Brimerel.Prometheus.Tests
         public void ClassesNameTheAssemblies()
         {
             string names = Classes.Names(new object[] { new InstrumentTests() });
-            Assert.StartsWith("{" + typeof(InstrumentTests).Assembly.FullName + ", \"" + typeof(InstrumentTests).Assembly.Location, names);
+            Assert.StartsWith("{" + typeof(InstrumentTests).Assembly.FullName + ", \"" + typeof(InstrumentTests).Assembly.Location + "\", \"", names);
             Assert.Contains("{" + typeof(Classes).Assembly.FullName, names);
             Assert.Contains("{" + typeof(object).Assembly.FullName, names);
             Assert.Equal(3, names.Split(new[] { "; " }, StringSplitOptions.RemoveEmptyEntries).Length);

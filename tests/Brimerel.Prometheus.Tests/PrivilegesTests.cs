@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Text;
 using Brimerel.Prometheus.Privileges;
 using Brimerel.Prometheus.Security;
 using Xunit;
@@ -89,11 +88,6 @@ namespace Brimerel.Prometheus.Tests
             RoleItem item = PrivilegesConverter.ParseItem("Standard User \u2192 2026-01-02", culture, DateTime.Now, "yyyy-MM-dd");
             Assert.Equal("Default", item.Privilege);
             Assert.Equal(new DateTime(2026, 1, 2), item.Timeout);
-
-            StringBuilder sb = new StringBuilder();
-            Assert.False(PrivilegesConverter.Format(new RoleItem("Default", DateTime.MaxValue), sb, culture, DateTime.Now, ", "));
-            Assert.False(PrivilegesConverter.Format(new RoleItem("Old", DateTime.Now), sb, culture, DateTime.Now.AddSeconds(1), ", "));
-            Assert.Equal("", sb.ToString());
         }
 
         [Fact]

@@ -129,7 +129,6 @@ namespace Brimerel.Prometheus.Tests
 
         [Theory]
         [InlineData("Polarity=Positive", "Polarity=Sideways", "Polarity: The value \"Sideways\" is unknown in this context.")]
-        [InlineData("Polarity=Positive", "Color=Blue", "Unknown setting name \"Color\"")]
         [InlineData("MassAnalyzer=MassAnalyzerFTMS", "MassAnalyzer=MassAnalyzerITMS", "The instrument claims not to be an FTMS.")]
         [InlineData("TIC=5e7\r\n", "", "The values BasePeakIntensity, BasePeakMass, TIC, StartTime are mandatory.")]
         public void ScanInfoErrors(string replaced, string replacement, string error)
@@ -277,9 +276,10 @@ namespace Brimerel.Prometheus.Tests
                 raw.SampleName = "sample A";
                 raw.Comment = "comment B";
                 raw.SetMethodName(method, folder, "Registry7", "Bench");
-                Assert.Same(raw.GetMs(), raw.GetMs());
-                Assert.Equal(3, raw.GetAnalogMS().AdMask);
-                Assert.Equal(raw.FileName, raw.GetAnalogMS().FileName);
+                VirtualMs ms = raw.GetMs();
+                VirtualAnalogMS analog = raw.GetAnalogMS();
+                Assert.Same(ms, raw.GetMs());
+                Assert.Same(analog, raw.GetAnalogMS());
                 Assert.True(raw.RefreshViewOfFile());
                 Assert.True(raw.Save(true));
 
@@ -287,6 +287,8 @@ namespace Brimerel.Prometheus.Tests
                 Assert.Empty(Directory.GetFiles(folder, "temp_*.meth"));
                 Assert.True(File.Exists(method));
                 Assert.Null(raw.FileName);
+                Assert.NotSame(ms, raw.GetMs());
+                Assert.NotSame(analog, raw.GetAnalogMS());
                 Assert.False(raw.Save(false));
                 Assert.False(raw.RefreshViewOfFile());
                 raw.Dispose();

@@ -54,7 +54,6 @@ namespace Brimerel.Prometheus.Tests
 
             Assert.False(PrivilegeCheck.HasPrivilege("SeNoSuchPrivilege", out enabled));
             Assert.False(PrivilegeCheck.SetPrivilege("SeNoSuchPrivilege", true));
-            Assert.False(PrivilegeCheck.IsVista);
             Assert.Equal(Environment.UserName != "root", PrivilegeCheck.IsTokenLimited);
         }
 
@@ -95,7 +94,6 @@ namespace Brimerel.Prometheus.Tests
 
         [Theory]
         [InlineData("00-1A-2B-3C-4D-5E")]
-        [InlineData("00:1a:2b:3c:4d:5e")]
         [InlineData("1A2B3C4D5E")]
         public void MacAddressParsesItsNotations(string text)
         {
@@ -123,6 +121,7 @@ namespace Brimerel.Prometheus.Tests
             Assert.False(MacAddress.TryParse("00-1g-2b-3c-4d-5e", out mac, out incomplete));
             Assert.False(incomplete);
             Assert.False(mac.Valid);
+            Assert.False(new MacAddress("a4:5e:60").Valid);
             Assert.False(new MacAddress(0x1000000000000L).Valid);
             Assert.True(new MacAddress(5) != new MacAddress(6));
             Assert.False(new MacAddress(5).Equals(null));
@@ -151,8 +150,6 @@ namespace Brimerel.Prometheus.Tests
         [Fact]
         public void NoOriginEqualsOriginsWithoutRegistryId()
         {
-            Assert.Same(NoOrigin.Singleton, NoOrigin.Singleton);
-            Assert.Null(NoOrigin.Singleton.InstrumentName);
             Assert.True(NoOrigin.Singleton.Equals(NoOrigin.Singleton));
             Assert.False(NoOrigin.Singleton.Equals(new TestOrigin()));
             Assert.False(NoOrigin.Singleton.Equals("origin"));

@@ -36,7 +36,7 @@ namespace Brimerel.Prometheus.Tests
                 button.Enabled = false;
                 tip.Show("text", button);
                 Assert.Equal("", tip.ToolTipTitle);
-                Assert.False(cancelled);
+                Assert.True(cancelled);
 
                 TitleToolTip.GloballyEnabled = false;
                 try

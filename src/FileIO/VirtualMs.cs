@@ -8,27 +8,20 @@ namespace Brimerel.Prometheus.FileIO
     public class VirtualMs : IDisposable
     {
         /// <summary>
-        /// The raw file whose MS data this object represents, null after Dispose.
-        /// </summary>
-        private RawFile m_rawFile;
-
-        /// <summary>
         /// Initializes a new instance of the <see cref="VirtualMs"/> class.
         /// </summary>
         /// <param name="rawFile">The raw file whose MS data this object represents.</param>
         public VirtualMs( RawFile rawFile )
         {
-            m_rawFile = rawFile;
         }
 
         #region IDisposable Members
 
         /// <summary>
-        /// Releases the raw file.
+        /// Releases the view; the raw file drops it when it closes.
         /// </summary>
         public void Dispose()
         {
-            m_rawFile = null;
         }
 
         #endregion

@@ -73,6 +73,7 @@ namespace Brimerel.Prometheus.Cmd
                 sb.Append(", ");
                 sb.Append(System.Threading.Thread.CurrentThread.ManagedThreadId);
                 sb.Append("]");
+                DebugMsg.Msg(sb.ToString());
             }
         }
 

@@ -42,8 +42,9 @@ namespace Brimerel.Prometheus.Data
             {
                 if (m_singleton == null)
                 {
-                    m_singleton = new InstrumentProperties();
-                    m_singleton.InstrumentValues = new DumbInstrumentValues(m_singleton);
+                    InstrumentProperties singleton = new InstrumentProperties();
+                    singleton.InstrumentValues = new DumbInstrumentValues(singleton);
+                    m_singleton = singleton;
                 }
                 return m_singleton;
             }
@@ -261,7 +262,7 @@ namespace Brimerel.Prometheus.Data
                 Dictionary<string, string> dict = this["MassRange"];
                 string val;
                 if (dict != null && 
-                    dict.TryGetValue("type", out val))
+                    dict.TryGetValue("type", out val) && val != null)
                 {
                     switch (val.ToLowerInvariant())
                     {
@@ -325,7 +326,7 @@ namespace Brimerel.Prometheus.Data
             {
                 Dictionary<string, string> dict = this["SourceBoard"];
                 string val;
-                if (dict != null && dict.TryGetValue("type", out val))
+                if (dict != null && dict.TryGetValue("type", out val) && val != null)
                 {
                     switch(val.ToLowerInvariant())
                     {
@@ -445,6 +446,10 @@ namespace Brimerel.Prometheus.Data
                             break;
                         }
                     case InstrumentType.Family:
+                        {
+                            m_properties.Remove("Analyzer");
+                            break;
+                        }
                     case InstrumentType.Exactive:
                     case InstrumentType.QExactive:
                     case InstrumentType.ExactiveNative:

@@ -130,8 +130,8 @@ namespace Brimerel.Prometheus.FileIO
         {
             string error = null;
             IwIRawFileWriter oldFile = m_rawFile;
-            m_rawFile = null;
             string filename = this.FileName;
+            m_rawFile = null;
             if (oldFile != null && !oldFile.Disposed)
             {
                 // first, ensure that all writes are flushed to the disk.
@@ -234,7 +234,7 @@ namespace Brimerel.Prometheus.FileIO
                     // store new method
                     m_rawFile.StoreInstrumentMethod( m_temporaryMethodName, new string[] { registryName }, new string[] { instrumentName } );
                 }
-                catch { }
+                catch { return; }
             }
             else
             {

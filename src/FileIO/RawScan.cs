@@ -135,6 +135,7 @@ namespace Brimerel.Prometheus.FileIO
                 m_intSize = (int)m_longSize;
                 m_size = (IntPtr)m_longSize;
                 Marshal.WriteInt32(m_baseAddress, 7 * 4, 0);
+                m_debugWords = 0;
             }
         }
 

@@ -590,7 +590,7 @@ namespace Brimerel.Prometheus.IO {
                         CommandInterpreter.NetAcknowledgement( m_sendPacket, null );
                     }
                 }
-                if( m_sendAsync == null && m_sendQueue.Count > 0 ) {
+                if( m_sendAsync == null && (m_partialWriteOffset != 0 || m_sendQueue.Count > 0) ) {
                     if( m_partialWriteOffset == 0 ) {
                         m_sendPacket = m_sendQueue.Dequeue();
                     }

@@ -91,7 +91,7 @@ namespace Brimerel.Prometheus.IO {
         }
 
         public override int GetHashCode() {
-            return m_fullName.ToLowerInvariant().GetHashCode();
+            return m_lastWriteTime.GetHashCode();
         }
     }
 

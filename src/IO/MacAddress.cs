@@ -161,6 +161,10 @@ namespace Brimerel.Prometheus.IO
             {
                 return "all";
             }
+            if (!Valid)
+            {
+                return "invalid";
+            }
 
             return string.Format( NumberFormatInfo.InvariantInfo,
                 "{0:X2}-{1:X2}-{2:X2}-{3:X2}-{4:X2}-{5:X2}", (m_address >> 40) & 255, (m_address >> 32) & 255,

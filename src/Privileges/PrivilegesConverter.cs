@@ -89,7 +89,7 @@ namespace Brimerel.Prometheus.Privileges {
         /// format is used.</param>
         /// <returns>A valid @Role.RoleItem.</returns>
         public static RoleItem ParseItem(string source, CultureInfo culture, DateTime now, string format) {
-            if(culture == CultureInfo.InvariantCulture) {
+            if(culture.Equals(CultureInfo.InvariantCulture)) {
                 string[] elements = source.Split(new char[]{','});
                 if(elements.Length != 3) {
                     throw new ArgumentException("source does not have the expected format.");
@@ -206,7 +206,7 @@ namespace Brimerel.Prometheus.Privileges {
                     } else if(two != -1) {
                         one = Math.Min(one, two);
                     }
-                    if(delim >= 0 && delim < one) {
+                    if(delim >= 0 && (one < 0 || delim < one)) {
                         ret.CurrentRole = s.Substring(0, delim).Trim();
                         s = s.Substring(delim + 1).Trim();
                     } else if(delim < 0 && one < 0) {
@@ -304,10 +304,10 @@ namespace Brimerel.Prometheus.Privileges {
                 sb.Append(initialDelimiter);
                 sb.Append(Role.GetUiNameOf(item.Privilege, culture));
                 if(timespan >= MinimumCountingAsUnlimited) {
-                    sb.Append(" unlimited");
+                    sb.Append(" -> unlimited");
                 } else {
                     TimeSpan timeAdd = TimeSpan.FromHours(4.5);
-                    sb.Append(" until ");
+                    sb.Append(" -> ");
                     sb.Append((item.Timeout - timeAdd).ToString(format, culture));
                 }
                 return true;

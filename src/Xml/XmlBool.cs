@@ -64,7 +64,7 @@ namespace Brimerel.Prometheus.Xml
 			}
 			set
 			{
-				string s = value.ToString().Trim();
+				string s = (value ?? "").Trim();
 				if(      s.Equals(TrueLocale,StringComparison.InvariantCultureIgnoreCase) )  m_value =  true;
 				else if( s.Equals(FalseLocale,StringComparison.InvariantCultureIgnoreCase) ) m_value = false;
 				else m_value = null;
@@ -83,7 +83,7 @@ namespace Brimerel.Prometheus.Xml
 			}
 			set
 			{
-				string s = value.ToString().Trim();
+				string s = (value ?? "").Trim();
 				if(      s.Equals(TrueInvariant,StringComparison.InvariantCultureIgnoreCase) )  m_value =  true;
 				else if( s.Equals(FalseInvariant,StringComparison.InvariantCultureIgnoreCase) ) m_value = false;
 				else m_value = null;

@@ -73,6 +73,11 @@ namespace Brimerel.Prometheus.Xml
 			{
 				IXmlWriteItem[] src = XmlChildren;
 				if( src!=null ) src = (IXmlWriteItem[])XmlChildren.Clone(); // clone children
+				for( int i=0; src!=null && i<src.Length; i++ )
+				{
+					ICloneable child = src[i] as ICloneable;
+					if( child!=null ) src[i] = (IXmlWriteItem)child.Clone();
+				}
 
 				dst.XmlChildren = src;
 			}

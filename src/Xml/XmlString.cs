@@ -125,6 +125,7 @@ namespace Brimerel.Prometheus.Xml
 					switch( reader.NodeType )
 					{
 						case XmlNodeType.Text:
+						case XmlNodeType.CDATA:
 							XmlValue = reader.Value;
 							break;
 						case XmlNodeType.EndElement:

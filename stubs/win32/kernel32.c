@@ -69,7 +69,7 @@ static void *fail(int error)
 
 static struct handle *new_handle(int fd, const char *name, int created)
 {
-    struct handle *h = calloc(1, sizeof *h);
+    struct handle *h = malloc(sizeof *h);    /* a closed handle's value is given out again, as in Windows */
     h->fd = fd;
     h->name = name ? strdup(name) : NULL;
     h->created = created;

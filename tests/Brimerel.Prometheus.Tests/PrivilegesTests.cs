@@ -49,8 +49,15 @@ namespace Brimerel.Prometheus.Tests
             RoleItemContainer container = Container(new RoleItem("Service", DateTime.Now.AddYears(40)),
                 new RoleItem("Calibrate", timeout.AddHours(4.5)), new RoleItem("Default", DateTime.Now.AddDays(1)),
                 new RoleItem("Old", DateTime.Now.AddDays(-1)), new RoleItem("Forever", DateTime.MaxValue));
-            Assert.Equal("Service, Service Engineer unlimited, Calibrate until " + timeout.ToString("yyyy-MM-dd HH:mm", culture),
-                converter.ConvertTo(null, culture, container, typeof(string)));
+            string text = (string)converter.ConvertTo(null, culture, container, typeof(string));
+            Assert.Equal("Service, Service Engineer -> unlimited, Calibrate -> " + timeout.ToString("yyyy-MM-dd HH:mm", culture), text);
+            RoleItemContainer back = (RoleItemContainer)converter.ConvertFrom(null, culture, text);
+            Assert.Equal("Service", back.CurrentRole);
+            Assert.Equal(new[] { "Service", "Calibrate" }, back.Keys);
+            Assert.Equal(DateTime.MaxValue, back["Service"]);
+            Assert.Equal(timeout, back["Calibrate"]);
+            object onlyDefaults = converter.ConvertTo(null, culture, Container(), typeof(string));
+            Assert.Equal("Service", ((RoleItemContainer)converter.ConvertFrom(null, culture, onlyDefaults)).CurrentRole);
             Assert.Null(converter.ConvertTo(null, culture, container, typeof(int)));
             Assert.Throws<ArgumentException>(() => converter.ConvertTo(null, culture, "text", typeof(string)));
         }

@@ -32,6 +32,12 @@ namespace Brimerel.Prometheus.Tests
                 }
                 MemoryMappedFileException twice = Assert.Throws<MemoryMappedFileException>(() => new MemoryMappedFile(name, 8192));
                 Assert.Equal(183, twice.SystemCode);
+                using (MemoryMappedFile next = new MemoryMappedFile(UniqueName(), 4096))
+                {
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                    Marshal.WriteInt32(next.Address, 1);
+                }
             }
             MemoryMappedFileException gone = Assert.Throws<MemoryMappedFileException>(
                 () => new MemoryMappedFile(name, MemoryMappedFile.PagingMode.ReadWrite));

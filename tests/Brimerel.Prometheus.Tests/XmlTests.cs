@@ -168,7 +168,9 @@ namespace Brimerel.Prometheus.Tests
             Assert.Null(container[2]);
 
             XmlContainer copy = (XmlContainer)container.Clone();
-            Assert.Same(mass, copy[0]);
+            Read(copy, "<scan><mass>1.5</mass></scan>");
+            Assert.Equal(1.5, ((XmlDouble)copy[0]).Value);
+            Assert.Equal(445.12, mass.Value);
             Assert.Equal("scan", copy.XmlName);
             Assert.False(Read(new XmlContainer("scan"), "<other />").Parsed);
         }

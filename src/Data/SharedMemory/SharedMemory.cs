@@ -101,6 +101,7 @@ namespace Brimerel.Prometheus.Data.SharedMemory
 			if (m_handle!=System.IntPtr.Zero && err==Const.ERROR_ALREADY_EXISTS)
 			{
 				CloseHandle(m_handle);
+				m_handle=System.IntPtr.Zero;
 				throw new MemoryMappedFileException("Can't create mmap "+memoryname+", object exists", err);
 			}
 			if (m_handle==System.IntPtr.Zero && err!=Const.SUCCESS)
@@ -135,6 +136,7 @@ namespace Brimerel.Prometheus.Data.SharedMemory
 			if (m_handle!=System.IntPtr.Zero && err==Const.ERROR_ALREADY_EXISTS)
 			{
 				CloseHandle(m_handle);
+				m_handle=System.IntPtr.Zero;
 				throw new MemoryMappedFileException("Can't create mmap "+memoryname+", object exists", err);
 			}
 			if (m_handle==System.IntPtr.Zero)
@@ -319,7 +321,7 @@ namespace Brimerel.Prometheus.Data.SharedMemory
 		}
 
 		#region IDisposable Implementation
-		/// <summary>Returns whether the MappedFile has been disposed (either by Dispose() or by the destructor)</summary>
+		/// <summary>Returns whether the MappedFile has been disposed (by Dispose(), the last DecrementUsers or the destructor)</summary>
 		public bool Disposed { get { return m_disposed!=0; } }
 
 		/// <summary>Explicitly free resources (go Dispose pattern)</summary>
@@ -643,6 +645,7 @@ namespace Brimerel.Prometheus.Data.SharedMemory
 				}
 				if (--m_users==0)
 				{
+					m_disposed=1;
 					Dispose(true);
 					GC.SuppressFinalize(this);
 				}

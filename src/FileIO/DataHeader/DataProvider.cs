@@ -30,13 +30,13 @@ namespace Brimerel.Prometheus.FileIO.DataHeader
         }
 
         /// <summary>
-        /// Releases even the managed resources when disposeEvenManagedStuff is true.
+        /// Releases even the managed resources when disposeEvenManagedStuff is true; a pinned copy is always freed.
         /// </summary>
         /// <param name="disposeEvenManagedStuff">This indicates whether to free the managed resources
         /// or not.</param>
         private void Dispose(bool disposeEvenManagedStuff)
         {
-            if (disposeEvenManagedStuff)
+            if (disposeEvenManagedStuff || m_gcHandle.IsAllocated)
             {
                 try
                 {

@@ -159,6 +159,7 @@ namespace Brimerel.Prometheus.Cmd
         /// the calibration point is reset to the system clock. This way, drifts in the
         /// clock source are eliminated and no substantial artifacts are notable.
         /// </remarks>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static long GetNow()
         {
             long cap = 0;

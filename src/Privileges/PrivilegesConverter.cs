@@ -13,11 +13,11 @@ namespace Brimerel.Prometheus.Privileges {
         /// <summary>
         /// Holds a @TimeSpan set at 10957.266 days, which corresponds to 30 years.
         /// </summary>
-        public static readonly TimeSpan MinimumCountingAsUnlimited = TimeSpan.FromDays(10957.266000000001);
+        public static readonly TimeSpan MinimumCountingAsUnlimited = TimeSpan.FromDays(365.2422 * MinYearsCountingAsUnlimited);
         /// <summary>
         /// Holds a @TimeSpan set at 36524.22 days, which corresponds to 100 years.
         /// </summary>
-        public static readonly TimeSpan MinimumCountingAsVoid = TimeSpan.FromDays(36524.22);
+        public static readonly TimeSpan MinimumCountingAsVoid = TimeSpan.FromDays(365.2422 * MinYearsCountingAsVoid);
         /// <summary>
         /// Holds the value 30, i.e. any timeout considered to be a span of 30 or more years is
         /// handled as if it is an endless timeout.

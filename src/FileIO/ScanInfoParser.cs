@@ -18,22 +18,22 @@ namespace Brimerel.Prometheus.FileIO
         public ScanInfoParser()
             : base()
         {
-            { var item = m_accurateMass = new Item((int)EventAccurateMass.Off,
+            m_accurateMass = new Item((int)EventAccurateMass.Off,
                            new EnumDescriptor("Internal", (int)EventAccurateMass.Internal),
                            new EnumDescriptor("External", (int)EventAccurateMass.External),
                            new EnumDescriptor("Off", (int)EventAccurateMass.Off));
-              m_items["AccurateMass"] = item; }
-            { var item = m_polarity = new Item((int)PolarityType.PolarityAny,
+            m_items["AccurateMass"] = m_accurateMass;
+            m_polarity = new Item((int)PolarityType.PolarityAny,
                                           new EnumDescriptor("Negative", (int)PolarityType.PolarityNegative),
                                           new EnumDescriptor("Positive", (int)PolarityType.PolarityPositive),
                                           new EnumDescriptor("Any", (int)PolarityType.PolarityAny));
-              m_items["Polarity"] = item; }
-            { var item = m_scanData = new Item((int)ScanDataType.Any,
+            m_items["Polarity"] = m_polarity;
+            m_scanData = new Item((int)ScanDataType.Any,
                                           new EnumDescriptor("Centroid", (int)ScanDataType.Centroid),
                                           new EnumDescriptor("Profile", (int)ScanDataType.Profile),
                                           new EnumDescriptor("Any", (int)ScanDataType.Any));
-              m_items["ScanData"] = item; }
-            { var item = m_msOrder = new Item((int)MSOrderType.Any,
+            m_items["ScanData"] = m_scanData;
+            m_msOrder = new Item((int)MSOrderType.Any,
                                           new EnumDescriptor("MS", (int)MSOrderType.Ms1),
                                           new EnumDescriptor("MS2", (int)MSOrderType.Ms2),
                                           new EnumDescriptor("MS3", (int)MSOrderType.Ms3),
@@ -45,25 +45,25 @@ namespace Brimerel.Prometheus.FileIO
                                           new EnumDescriptor("MS9", (int)MSOrderType.Ms9),
                                           new EnumDescriptor("MS10", (int)MSOrderType.Ms10),
                                           new EnumDescriptor("Any", (int)MSOrderType.Any));
-              m_items["MSOrder"] = item; }
-            { var item = m_dependent = new Item((int)TriState.Any,
+            m_items["MSOrder"] = m_msOrder;
+            m_dependent = new Item((int)TriState.Any,
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["Dependent"] = item; }
-            { var item = m_sourceFragmentation = new Item((int)TriState.Any,
+            m_items["Dependent"] = m_dependent;
+            m_sourceFragmentation = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["SourceFragmentation"] = item; }
-            { var item = m_sourceFragmentationType = new Item((int)SourceFragmentationValueType.Any,
+            m_items["SourceFragmentation"] = m_sourceFragmentation;
+            m_sourceFragmentationType = new Item((int)SourceFragmentationValueType.Any,
                                           new EnumDescriptor("NoValue", (int)SourceFragmentationValueType.NotValid),
                                           new EnumDescriptor("SingleValue", (int)SourceFragmentationValueType.SingleValue),
                                           new EnumDescriptor("Ramp", (int)SourceFragmentationValueType.Ramps),
                                           new EnumDescriptor("SIM", (int)SourceFragmentationValueType.SimRanges),
                                           new EnumDescriptor("Any", (int)SourceFragmentationValueType.Any));
-              m_items["SourceFragmentationType"] = item; }
-            { var item = m_scanMode = new Item((int)ScanModeType.Any,
+            m_items["SourceFragmentationType"] = m_sourceFragmentationType;
+            m_scanMode = new Item((int)ScanModeType.Any,
                                           new EnumDescriptor("Full", (int)ScanModeType.Full),
                                           new EnumDescriptor("Zoom", (int)ScanModeType.Zoom),
                                           new EnumDescriptor("SIM", (int)ScanModeType.Sim),
@@ -72,13 +72,13 @@ namespace Brimerel.Prometheus.FileIO
                                           new EnumDescriptor("Q1MS", (int)ScanModeType.Q1Ms),
                                           new EnumDescriptor("Q3MS", (int)ScanModeType.Q3Ms),
                                           new EnumDescriptor("Any", (int)ScanModeType.Any));
-              m_items["ScanMode"] = item; }
-            { var item = m_turboScan = new Item((int)TriState.Any,
+            m_items["ScanMode"] = m_scanMode;
+            m_turboScan = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["TurboScan"] = item; }
-            { var item = m_ionizationMode = new Item((int)IonizationModeType.Any,
+            m_items["TurboScan"] = m_turboScan;
+            m_ionizationMode = new Item((int)IonizationModeType.Any,
                                           new EnumDescriptor("ElectronImpact", (int)IonizationModeType.Ei),
                                           new EnumDescriptor("ChemicalIonization", (int)IonizationModeType.Ci),
                                           new EnumDescriptor("FastAtomBombardment", (int)IonizationModeType.Fab),
@@ -91,27 +91,27 @@ namespace Brimerel.Prometheus.FileIO
                                           new EnumDescriptor("GlowDischarge", (int)IonizationModeType.Gd),
                                           new EnumDescriptor("Any", (int)IonizationModeType.Any),
                                           new EnumDescriptor("PaperSprayIonization", (int)IonizationModeType.Psi));
-              m_items["IonizationMode"] = item; }
-            { var item = m_corona = new Item((int)TriState.Any,
+            m_items["IonizationMode"] = m_ionizationMode;
+            m_corona = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["Corona"] = item; }
-            { var item = m_detector = new Item((int)DetectorType.Any,
+            m_items["Corona"] = m_corona;
+            m_detector = new Item((int)DetectorType.Any,
                                           new EnumDescriptor("Valid", (int)DetectorType.Valid),
                                           new EnumDescriptor("NotValid", (int)DetectorType.NotValid),
                                           new EnumDescriptor("Any", (int)DetectorType.Any));
-              m_items["Detector"] = item; }
-            { var item = m_detectorValue = new Item(0.0);
-              m_items["DetectorValue"] = item; }
-            { var item = m_scanTypeIndex = new Item(-1);
-              m_items["ScanTypeIndex"] = item; }
-            { var item = m_wideband = new Item((int)TriState.Any,
+            m_items["Detector"] = m_detector;
+            m_detectorValue = new Item(0.0);
+            m_items["DetectorValue"] = m_detectorValue;
+            m_scanTypeIndex = new Item(-1);
+            m_items["ScanTypeIndex"] = m_scanTypeIndex;
+            m_wideband = new Item((int)TriState.Any,
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["Wideband"] = item; }
-            { var item = m_massAnalyzer = new Item((int)MassAnalyzerType.MassAnalyzerAny,
+            m_items["Wideband"] = m_wideband;
+            m_massAnalyzer = new Item((int)MassAnalyzerType.MassAnalyzerAny,
                                           new EnumDescriptor("MassAnalyzerITMS", (int)MassAnalyzerType.MassAnalyzerItms),
                                           new EnumDescriptor("MassAnalyzerTQMS", (int)MassAnalyzerType.MassAnalyzerTqms),
                                           new EnumDescriptor("MassAnalyzerSQMS", (int)MassAnalyzerType.MassAnalyzerSqms),
@@ -119,126 +119,126 @@ namespace Brimerel.Prometheus.FileIO
                                           new EnumDescriptor("MassAnalyzerFTMS", (int)MassAnalyzerType.MassAnalyzerFtms),
                                           new EnumDescriptor("MassAnalyzerSector", (int)MassAnalyzerType.MassAnalyzerSector),
                                           new EnumDescriptor("Any", (int)MassAnalyzerType.MassAnalyzerAny));
-              m_items["MassAnalyzer"] = item; }
-            { var item = m_sectorScan = new Item((int)SectorScanType.SectorAny,
+            m_items["MassAnalyzer"] = m_massAnalyzer;
+            m_sectorScan = new Item((int)SectorScanType.SectorAny,
                                           new EnumDescriptor("SectorBSCAN", (int)SectorScanType.SectorBScan),
                                           new EnumDescriptor("SectorESCAN", (int)SectorScanType.SectorEScan),
                                           new EnumDescriptor("Any", (int)SectorScanType.SectorAny));
-              m_items["SectorScan"] = item; }
-            { var item = m_lock = new Item((int)TriState.Any,
+            m_items["SectorScan"] = m_sectorScan;
+            m_lock = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["Lock"] = item; }
-            { var item = m_fieldFreeRegion = new Item((int)FieldFreeRegionType.FieldFreeRegionAny,
+            m_items["Lock"] = m_lock;
+            m_fieldFreeRegion = new Item((int)FieldFreeRegionType.FieldFreeRegionAny,
                                           new EnumDescriptor("FieldFreeRegion1", (int)FieldFreeRegionType.FieldFreeRegion1),
                                           new EnumDescriptor("FieldFreeRegion2", (int)FieldFreeRegionType.FieldFreeRegion2),
                                           new EnumDescriptor("Any", (int)FieldFreeRegionType.FieldFreeRegionAny));
-              m_items["FieldFreeRegion"] = item; }
-            { var item = m_ultra = new Item((int)TriState.Any,
+            m_items["FieldFreeRegion"] = m_fieldFreeRegion;
+            m_ultra = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["Ultra"] = item; }
-            { var item = m_enhanced = new Item((int)TriState.Any,
+            m_items["Ultra"] = m_ultra;
+            m_enhanced = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["Enhanced"] = item; }
-            { var item = m_multiplePhotonDissociation = new Item((int)TriState.Any,
+            m_items["Enhanced"] = m_enhanced;
+            m_multiplePhotonDissociation = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["MultiplePhotonDissociation"] = item; }
-            { var item = m_multiplePhotonDissociationValue = new Item(0.0);
-              m_items["MultiplePhotonDissociationValue"] = item; }
-            { var item = m_electronCaptureDissociation = new Item((int)TriState.Any,
+            m_items["MultiplePhotonDissociation"] = m_multiplePhotonDissociation;
+            m_multiplePhotonDissociationValue = new Item(0.0);
+            m_items["MultiplePhotonDissociationValue"] = m_multiplePhotonDissociationValue;
+            m_electronCaptureDissociation = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["ElectronCaptureDissociation"] = item; }
-            { var item = m_electronCaptureDissociationValue = new Item(0.0);
-              m_items["ElectronCaptureDissociationValue"] = item; }
-            { var item = m_photoIonization = new Item((int)TriState.Any,
+            m_items["ElectronCaptureDissociation"] = m_electronCaptureDissociation;
+            m_electronCaptureDissociationValue = new Item(0.0);
+            m_items["ElectronCaptureDissociationValue"] = m_electronCaptureDissociationValue;
+            m_photoIonization = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["PhotoIonization"] = item; }
-            { var item = m_pulsedQDissociation = new Item((int)TriState.Any,
+            m_items["PhotoIonization"] = m_photoIonization;
+            m_pulsedQDissociation = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["PulsedQDissociation"] = item; }
-            { var item = m_pulsedQDissociationValue = new Item(0.0);
-              m_items["PulsedQDissociationValue"] = item; }
-            { var item = m_electronTransferDissociation = new Item((int)TriState.Any,
+            m_items["PulsedQDissociation"] = m_pulsedQDissociation;
+            m_pulsedQDissociationValue = new Item(0.0);
+            m_items["PulsedQDissociationValue"] = m_pulsedQDissociationValue;
+            m_electronTransferDissociation = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["ElectronTransferDissociation"] = item; }
-            { var item = m_electronTransferDissociationValue = new Item(0.0);
-              m_items["ElectronTransferDissociationValue"] = item; }
-            { var item = m_higherEnergyCiD = new Item((int)TriState.Any,
+            m_items["ElectronTransferDissociation"] = m_electronTransferDissociation;
+            m_electronTransferDissociationValue = new Item(0.0);
+            m_items["ElectronTransferDissociationValue"] = m_electronTransferDissociationValue;
+            m_higherEnergyCiD = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["HigherEnergyCiD"] = item; }
-            { var item = m_higherEnergyCiDValue = new Item(0.0);
-              m_items["HigherEnergyCiDValue"] = item; }
-            { var item = m_multiplex = new Item((int)TriState.Any,
+            m_items["HigherEnergyCiD"] = m_higherEnergyCiD;
+            m_higherEnergyCiDValue = new Item(0.0);
+            m_items["HigherEnergyCiDValue"] = m_higherEnergyCiDValue;
+            m_multiplex = new Item((int)TriState.Any,
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["Multiplex"] = item; }
-            { var item = m_param_A = new Item((int)TriState.Any,
+            m_items["Multiplex"] = m_multiplex;
+            m_param_A = new Item((int)TriState.Any,
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["Param_A"] = item; }
-            { var item = m_param_B = new Item((int)TriState.Any,
+            m_items["Param_A"] = m_param_A;
+            m_param_B = new Item((int)TriState.Any,
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["Param_B"] = item; }
-            { var item = m_param_F = new Item((int)TriState.Any,
+            m_items["Param_B"] = m_param_B;
+            m_param_F = new Item((int)TriState.Any,
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["Param_F"] = item; }
-            { var item = m_param_R = new Item((int)TriState.Any,
+            m_items["Param_F"] = m_param_F;
+            m_param_R = new Item((int)TriState.Any,
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["Param_R"] = item; }
-            { var item = m_param_V = new Item((int)TriState.Any,
+            m_items["Param_R"] = m_param_R;
+            m_param_V = new Item((int)TriState.Any,
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["Param_V"] = item; }
-            { var item = m_supplementalActivation = new Item((int)TriState.Any,
+            m_items["Param_V"] = m_param_V;
+            m_supplementalActivation = new Item((int)TriState.Any,
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["SupplementalActivation"] = item; }
-            { var item = m_multiStateActivation = new Item((int)TriState.Any,
+            m_items["SupplementalActivation"] = m_supplementalActivation;
+            m_multiStateActivation = new Item((int)TriState.Any,
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["MultiStateActivation"] = item; }
-            { var item = m_compensationVoltage = new Item((int)TriState.Any,
+            m_items["MultiStateActivation"] = m_multiStateActivation;
+            m_compensationVoltage = new Item((int)TriState.Any,
                                           new EnumDescriptor("On", (int)TriState.On),
                                           new EnumDescriptor("Off", (int)TriState.Off),
                                           new EnumDescriptor("Any", (int)TriState.Any));
-              m_items["CompensationVoltage"] = item; }
-            { var item = m_compensationVoltageType = new Item((int)CompensationVoltageType.CvAny,
+            m_items["CompensationVoltage"] = m_compensationVoltage;
+            m_compensationVoltageType = new Item((int)CompensationVoltageType.CvAny,
                                           new EnumDescriptor("NoValue", (int)CompensationVoltageType.CvNotValid),
                                           new EnumDescriptor("SingleValue", (int)CompensationVoltageType.CvSingleValue),
                                           new EnumDescriptor("Ramp", (int)CompensationVoltageType.CvRamps),
                                           new EnumDescriptor("SIM", (int)CompensationVoltageType.CvSimRanges),
                                           new EnumDescriptor("Any", (int)CompensationVoltageType.CvAny));
-              m_items["CompensationVoltageType"] = item; }
-            { var item = m_name = new Item("");
-              m_items["Name"] = item; }
+            m_items["CompensationVoltageType"] = m_compensationVoltageType;
+            m_name = new Item("");
+            m_items["Name"] = m_name;
             m_massCalibrator = new Item[12];
             m_sourceFragmentationMassLow = new Item[12];
             m_sourceFragmentationMassHigh = new Item[12];
@@ -255,26 +255,26 @@ namespace Brimerel.Prometheus.FileIO
             m_scanWindowMassHigh = new Item[12];
             for (int idx = 0; idx < m_massCalibrator.Length; idx++)
             {
-                { var item = m_massCalibrator[idx] = new Item(0.0);
-                  m_items["MassCalibrator[" + (object)idx + "]"] = item; }
-                { var item = m_sourceFragmentationMassLow[idx] = new Item(0.0);
-                  m_items["SourceFragmentationMass[" + (object)idx + "].low"] = item; }
-                { var item = m_sourceFragmentationMassHigh[idx] = new Item(0.0);
-                  m_items["SourceFragmentationMass[" + (object)idx + "].high"] = item; }
-                { var item = m_sourceFragmentationInfo[idx] = new Item(0.0);
-                  m_items["SourceFragmentationInfo[" + (object)idx + "]"] = item; }
+                m_massCalibrator[idx] = new Item(0.0);
+                m_items["MassCalibrator[" + idx + "]"] = m_massCalibrator[idx];
+                m_sourceFragmentationMassLow[idx] = new Item(0.0);
+                m_items["SourceFragmentationMass[" + idx + "].low"] = m_sourceFragmentationMassLow[idx];
+                m_sourceFragmentationMassHigh[idx] = new Item(0.0);
+                m_items["SourceFragmentationMass[" + idx + "].high"] = m_sourceFragmentationMassHigh[idx];
+                m_sourceFragmentationInfo[idx] = new Item(0.0);
+                m_items["SourceFragmentationInfo[" + idx + "]"] = m_sourceFragmentationInfo[idx];
             }
             for (int idx = 0; idx < m_precursorMass.Length; idx++)
             {
-                { var item = m_precursorMass[idx] = new Item(0.0);
-                  m_items["PrecursorMass[" + (object)idx + "]"] = item; }
-                { var item = m_collisionEnergy[idx] = new Item(0.0);
-                  m_items["CollisionEnergy[" + (object)idx + "]"] = item; }
-                { var item = m_isolationWidth[idx] = new Item(0.0);
-                  m_items["IsolationWidth[" + (object)idx + "]"] = item; }
-                { var item = m_isolationOffset[idx] = new Item(0.0);
-                  m_items["IsolationOffset[" + (object)idx + "]"] = item; }
-                { var item = m_activation[idx] = new Item((int)ActivationType.Any,
+                m_precursorMass[idx] = new Item(0.0);
+                m_items["PrecursorMass[" + idx + "]"] = m_precursorMass[idx];
+                m_collisionEnergy[idx] = new Item(0.0);
+                m_items["CollisionEnergy[" + idx + "]"] = m_collisionEnergy[idx];
+                m_isolationWidth[idx] = new Item(0.0);
+                m_items["IsolationWidth[" + idx + "]"] = m_isolationWidth[idx];
+                m_isolationOffset[idx] = new Item(0.0);
+                m_items["IsolationOffset[" + idx + "]"] = m_isolationOffset[idx];
+                m_activation[idx] = new Item((int)ActivationType.Any,
                                                    new EnumDescriptor("CID", (int)ActivationType.Cid),
                                                    new EnumDescriptor("MPD", (int)ActivationType.Mpd),
                                                    new EnumDescriptor("ECD", (int)ActivationType.Ecd),
@@ -286,51 +286,51 @@ namespace Brimerel.Prometheus.FileIO
                                                    new EnumDescriptor("PTRactivation", (int)ActivationType.Ptr),
                                                    new EnumDescriptor("NETDactivation", (int)ActivationType.Netd),
                                                    new EnumDescriptor("NPTRactivation", (int)ActivationType.Nptr));
-                  m_items["Activation[" + (object)idx + "]"] = item; }
-                { var item = m_isMultipleActivation[idx] = new Item(0,
+                m_items["Activation[" + idx + "]"] = m_activation[idx];
+                m_isMultipleActivation[idx] = new Item(0,
                                                    new EnumDescriptor("Off", 0),
                                                    new EnumDescriptor("On", 1));
-                  m_items["IsMultipleActivation[" + (object)idx + "]"] = item; }
-                { var item = m_firstPrecursorMass[idx] = new Item(0.0);
-                  m_items["FirstPrecursorMass[" + (object)idx + "]"] = item; }
-                { var item = m_lastPrecursorMass[idx] = new Item(0.0);
-                  m_items["LastPrecursorMass[" + (object)idx + "]"] = item; }
+                m_items["IsMultipleActivation[" + idx + "]"] = m_isMultipleActivation[idx];
+                m_firstPrecursorMass[idx] = new Item(0.0);
+                m_items["FirstPrecursorMass[" + idx + "]"] = m_firstPrecursorMass[idx];
+                m_lastPrecursorMass[idx] = new Item(0.0);
+                m_items["LastPrecursorMass[" + idx + "]"] = m_lastPrecursorMass[idx];
             }
             for (int idx = 0; idx < m_scanWindowMassLow.Length; idx++)
             {
-                { var item = m_scanWindowMassLow[idx] = new Item(0.0);
-                  m_items["ScanWindowMass[" + (object)idx + "].low"] = item; }
-                { var item = m_scanWindowMassHigh[idx] = new Item(0.0);
-                  m_items["ScanWindowMass[" + (object)idx + "].high"] = item; }
+                m_scanWindowMassLow[idx] = new Item(0.0);
+                m_items["ScanWindowMass[" + idx + "].low"] = m_scanWindowMassLow[idx];
+                m_scanWindowMassHigh[idx] = new Item(0.0);
+                m_items["ScanWindowMass[" + idx + "].high"] = m_scanWindowMassHigh[idx];
             }
-            { var item = m_basePeakIntensity = new Item(0.0);
-              m_items["BasePeakIntensity"] = item; }
-            { var item = m_basePeakMass = new Item(0.0);
-              m_items["BasePeakMass"] = item; }
-            { var item = m_tic = new Item(0.0);
-              m_items["TIC"] = item; }
-            { var item = m_startTime = new Item(0.0);
-              m_items["StartTime"] = item; }
-            { var item = m_cycleNumber = new Item(0);
-              m_items["CycleNumber"] = item; }
-            { var item = m_keepDebug = new Item((int)ScanHelper.KeepDebugKind.KeepDebugNone,
+            m_basePeakIntensity = new Item(0.0);
+            m_items["BasePeakIntensity"] = m_basePeakIntensity;
+            m_basePeakMass = new Item(0.0);
+            m_items["BasePeakMass"] = m_basePeakMass;
+            m_tic = new Item(0.0);
+            m_items["TIC"] = m_tic;
+            m_startTime = new Item(0.0);
+            m_items["StartTime"] = m_startTime;
+            m_cycleNumber = new Item(0);
+            m_items["CycleNumber"] = m_cycleNumber;
+            m_keepDebug = new Item((int)ScanHelper.KeepDebugKind.KeepDebugNone,
                                           new EnumDescriptor("All", (int)ScanHelper.KeepDebugKind.KeepDebugAll),
                                           new EnumDescriptor("None", (int)ScanHelper.KeepDebugKind.KeepDebugNone),
                                           new EnumDescriptor("True", (int)ScanHelper.KeepDebugKind.KeepDebugAll),
                                           new EnumDescriptor("False", (int)ScanHelper.KeepDebugKind.KeepDebugNone));
-              m_items["KeepDebug"] = item; }
-            { var item = m_storeScanInRawFile = new Item((int)Type.BooleanType.True,
+            m_items["KeepDebug"] = m_keepDebug;
+            m_storeScanInRawFile = new Item((int)Type.BooleanType.True,
                                           new EnumDescriptor("False", (int)Type.BooleanType.False),
                                           new EnumDescriptor("True", (int)Type.BooleanType.True));
-              m_items["StoreScanInRawFile"] = item; }
-            { var item = m_scanId = new Item(-1);
-              m_items["Scan"] = item; }
-            { var item = m_microscans = new Item(0);
-              m_items["Microscans"] = item; }
-            { var item = m_injectTime = new Item(0.0);
-              m_items["InjectTime"] = item; }
-            { var item = m_maxPossibleIntensity = new Item(0.0);
-              m_items["MaxPossibleIntensity"] = item; }
+            m_items["StoreScanInRawFile"] = m_storeScanInRawFile;
+            m_scanId = new Item(-1);
+            m_items["Scan"] = m_scanId;
+            m_microscans = new Item(0);
+            m_items["Microscans"] = m_microscans;
+            m_injectTime = new Item(0.0);
+            m_items["InjectTime"] = m_injectTime;
+            m_maxPossibleIntensity = new Item(0.0);
+            m_items["MaxPossibleIntensity"] = m_maxPossibleIntensity;
         }
 
         //------------------------------------------------------------------------------

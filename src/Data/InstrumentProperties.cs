@@ -97,18 +97,18 @@ namespace Brimerel.Prometheus.Data
                     if (parts.Length == 2)
                     {
                         parts = parts[1].Split(new[] { ',' });
-                        foreach (string keyValueA in parts)
+                        foreach (string attribute in parts)
                         {
-                            string[] keyValue2 = keyValueA.Split(new[] { '=' }, 2);
-                            string key = keyValue2[0].Trim();
+                            string[] keyAndValue = attribute.Split(new[] { '=' }, 2);
+                            string key = keyAndValue[0].Trim();
                             if (key == "")
                             {
                                 continue;
                             }
                             string val = null;
-                            if (keyValue2.Length == 2)
+                            if (keyAndValue.Length == 2)
                             {
-                                val = keyValue2[1].Trim();
+                                val = keyAndValue[1].Trim();
                             }
                             propertyValue[key] = val;
                         }

@@ -94,7 +94,7 @@ namespace Brimerel.Prometheus.IO {
                            IPEndPoint myEndpoint, IPEndPoint remoteEndpoint, bool isUdp, string name )
             : this(controller, replyQueue) {
             m_commandInterpreter = commandInterpreter;
-            bool error = false;
+            bool succeeded = false;
             m_myEndpoint = myEndpoint;
             m_remoteEndpoint = remoteEndpoint;
             m_isUdp = isUdp;
@@ -117,9 +117,9 @@ namespace Brimerel.Prometheus.IO {
                 } else if( !m_isUdp ) {
                     m_connectionState = ConnectionState.Connecting;
                 }
-                error = true;
+                succeeded = true;
             } finally {
-                if( !error ) {
+                if( !succeeded ) {
                     if( m_socket != null ) {
                         m_socket.Close();
                         m_socket = null;

@@ -6,7 +6,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using Brimerel.Prometheus.Cmd;
-using Failsafe = Brimerel.Prometheus.Security.SecurityDescriptor.AccessMask; 
+using AccessMask = Brimerel.Prometheus.Security.SecurityDescriptor.AccessMask; 
 
 namespace Brimerel.Prometheus.Data.SharedMemory
 {
@@ -438,27 +438,27 @@ namespace Brimerel.Prometheus.Data.SharedMemory
 				if (m_securityDescriptor==null)
 				{
 					m_securityDescriptor=new Brimerel.Prometheus.Security.SecurityDescriptor(false, false);
-					m_securityDescriptor.Grant(WellKnownSidType.CreatorOwnerSid, Failsafe.All);
-					m_securityDescriptor.Grant(WellKnownSidType.LocalSystemSid, Failsafe.All);
-					m_securityDescriptor.Grant(WellKnownSidType.BuiltinAdministratorsSid, Failsafe.ReadWrite);
-					m_securityDescriptor.Grant(WellKnownSidType.NetworkServiceSid, Failsafe.ReadWrite);
-					m_securityDescriptor.Grant(WellKnownSidType.LocalServiceSid, Failsafe.ReadWrite);
-					m_securityDescriptor.Grant(WellKnownSidType.ServiceSid, Failsafe.ReadWrite);
+					m_securityDescriptor.Grant(WellKnownSidType.CreatorOwnerSid, AccessMask.All);
+					m_securityDescriptor.Grant(WellKnownSidType.LocalSystemSid, AccessMask.All);
+					m_securityDescriptor.Grant(WellKnownSidType.BuiltinAdministratorsSid, AccessMask.ReadWrite);
+					m_securityDescriptor.Grant(WellKnownSidType.NetworkServiceSid, AccessMask.ReadWrite);
+					m_securityDescriptor.Grant(WellKnownSidType.LocalServiceSid, AccessMask.ReadWrite);
+					m_securityDescriptor.Grant(WellKnownSidType.ServiceSid, AccessMask.ReadWrite);
 					try
 					{
-						m_securityDescriptor.Grant(Brimerel.Prometheus.Security.AccountName.Xcalibur, Failsafe.ReadWrite);
+						m_securityDescriptor.Grant(Brimerel.Prometheus.Security.AccountName.Xcalibur, AccessMask.ReadWrite);
 					} 
 					catch
 					{
 					}
 					try
 					{
-						m_securityDescriptor.Grant(Brimerel.Prometheus.Security.AccountName.Exactive, Failsafe.All);
+						m_securityDescriptor.Grant(Brimerel.Prometheus.Security.AccountName.Exactive, AccessMask.All);
 					}
 					catch
 					{
 					}
-					m_securityDescriptor.Grant(WellKnownSidType.BuiltinUsersSid, Failsafe.Read);
+					m_securityDescriptor.Grant(WellKnownSidType.BuiltinUsersSid, AccessMask.Read);
 				}
 				return m_securityDescriptor;
 			} 

@@ -188,7 +188,7 @@ namespace Brimerel.Prometheus.Cmd.Net.Base
 
 
     /// <summary>
-    /// Event arguments for CreateConnendtion event.
+    /// Event arguments for CreateConnection event.
     /// </summary>
     public class CreateConnectionEventArgs : EventArgs
     {

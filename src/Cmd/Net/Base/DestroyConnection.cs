@@ -112,7 +112,7 @@ namespace Brimerel.Prometheus.Cmd.Net.Base
 
 
     /// <summary>
-    /// Event arguments for DestroyConnendtion event.
+    /// Event arguments for DestroyConnection event.
     /// </summary>
     public class DestroyConnectionEventArgs : EventArgs
     {

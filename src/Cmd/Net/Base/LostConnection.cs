@@ -104,7 +104,7 @@ namespace Brimerel.Prometheus.Cmd.Net.Base
     
     
     /// <summary>
-    /// Event arguments for LostConnendtion event.
+    /// Event arguments for LostConnection event.
     /// </summary>
     public class LostConnectionEventArgs : EventArgs
     {

@@ -48,10 +48,6 @@ namespace Brimerel.Prometheus.Cmd
         {
             if (null != m_sourceThread)
             {
-                // Get performance counter timestamp
-                long x = 0;
-                QueryPerformanceCounter(ref x);
-
                 // Compose debugging message
                 StringBuilder sb = new StringBuilder(256);
                 long c = GetNow();

@@ -127,7 +127,7 @@ namespace Brimerel.Prometheus.Data
         /// </summary>
         public bool IsRoot
         {
-            get { return m_nodeHandle == (UInt64)0; }
+            get { return m_nodeHandle == 0; }
         }
 
         // WellKnownNodes

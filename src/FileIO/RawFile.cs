@@ -443,7 +443,7 @@ namespace Brimerel.Prometheus.FileIO
                     if (list.Count >= 0)
                     {
                         // youngest one in the list.
-                        return (from n in list orderby n.LastWriteTime descending select n.FullName).First<string>();
+                        return (from n in list orderby n.LastWriteTime descending select n.FullName).First();
                     }
                 }
             }

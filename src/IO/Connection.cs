@@ -596,9 +596,8 @@ namespace Brimerel.Prometheus.IO {
                     }
                     try {
                         if( IsUdp ) {
-                            IPEndPoint endpoint = m_remoteEndpoint;
                             m_sendAsync = m_socket.BeginSendTo(m_sendPacket.Data, 0, m_sendPacket.Data.Length, SocketFlags.None,
-                                endpoint, new AsyncCallback(AsyncCallback), null);
+                                m_remoteEndpoint, new AsyncCallback(AsyncCallback), null);
                         } else {
                             if( m_sendPacket.Data.Length == 0 ) {
                                 // shutdown

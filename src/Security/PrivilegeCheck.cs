@@ -195,14 +195,12 @@ namespace Brimerel.Prometheus.Security
 				if( (attrs[i].Flags&2)==2 )		// state 'enabled'
 				{
 					if( enable ) return true;	// 'enable' && 'enabled'
-					attrs[i].Flags.ToString();
 					attrs[i].Flags &= ~2u;		// switch bit off
 					break;
 				}
 				else							// state 'disabled'
 				{
 					if( !enable ) return true;	// !'enable' && !'enabled' (.NET bit rep.)
-					attrs[i].Flags.ToString();
 					attrs[i].Flags |= 2;		// switch bit on
 					break;
 				}
